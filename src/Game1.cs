@@ -105,16 +105,9 @@ namespace BugXNA
             cam.halfProjection = Matrix.CreatePerspectiveFieldOfView(
                 MathHelper.PiOver4, cam.AspectRatio / 2,
                 cam.NearPlane, cam.FarPlane);
-            graphics.GraphicsDevice.RenderState.AlphaBlendEnable = true;
-            graphics.GraphicsDevice.RenderState.AlphaBlendOperation = BlendFunction.Add;
-            graphics.GraphicsDevice.RenderState.SourceBlend = Blend.SourceAlpha;
-            graphics.GraphicsDevice.RenderState.DestinationBlend = Blend.InverseSourceAlpha;
-            graphics.GraphicsDevice.RenderState.SeparateAlphaBlendEnabled = false;
-            graphics.GraphicsDevice.RenderState.AlphaTestEnable = true;
-            graphics.GraphicsDevice.RenderState.AlphaFunction = CompareFunction.Greater;
-            graphics.GraphicsDevice.RenderState.ReferenceAlpha = 0;
-            graphics.GraphicsDevice.RenderState.DepthBufferEnable = true;
-            graphics.GraphicsDevice.RenderState.CullMode = CullMode.CullCounterClockwiseFace;
+            graphics.GraphicsDevice.BlendState = BlendState.NonPremultiplied;
+            graphics.GraphicsDevice.DepthStencilState = DepthStencilState.Default;
+            graphics.GraphicsDevice.RasterizerState = RasterizerState.CullCounterClockwise;
 
             Init();
             base.Initialize();
@@ -429,10 +422,20 @@ namespace BugXNA
 
         #endregion
         #region クラス共通処理 その２
+        protected override void LoadContent()
+        {
+            LoadGraphicsContent(true);
+        }
+
+        protected override void UnloadContent()
+        {
+            UnloadGraphicsContent(true);
+        }
+
         /// <summary>
         /// 全てのゲームリソースの解放
         /// </summary>
-        protected override void UnloadGraphicsContent(bool unloadAllContent)
+        protected void UnloadGraphicsContent(bool unloadAllContent)
         {
             if (unloadAllContent)
             {
@@ -444,7 +447,7 @@ namespace BugXNA
         /// <summary>
         /// 全てのコンテンツの読み込みと初期化
         /// </summary>
-        protected override void LoadGraphicsContent(bool loadAllContent)
+        protected void LoadGraphicsContent(bool loadAllContent)
         {
             if(loadAllContent)
             {
