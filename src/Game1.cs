@@ -93,7 +93,7 @@ namespace BugXNA
             leftViewport.Width = leftViewport.Width / 2;
 
             rightViewport.Width = rightViewport.Width / 2;
-            rightViewport.X = leftViewport.Width + 1;
+            rightViewport.X = leftViewport.Width;
 
             cam.NearPlane = 0.0001f;
             cam.FarPlane = 100.0f;

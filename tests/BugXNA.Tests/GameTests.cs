@@ -10,8 +10,8 @@ namespace BugXNA.Tests
         // タイトルの虫 (Meshes[1]..[5]) の画面上の位置: 中央の縦一列
         const int TitleX = 640;
         static readonly int[] BugY = { 186, 273, 360, 447, 534 };
-        static readonly Rectangle Left = new Rectangle(0, 0, 639, 720);
-        static readonly Rectangle Right = new Rectangle(641, 0, 639, 720);
+        static readonly Rectangle Left = new Rectangle(0, 0, 640, 720);
+        static readonly Rectangle Right = new Rectangle(640, 0, 640, 720);
         static readonly Rectangle Column = new Rectangle(540, 130, 200, 460);
 
         readonly Display display;
@@ -118,18 +118,18 @@ namespace BugXNA.Tests
                 Shot b = game.Shoot();
                 Assert.Equal(0, b.Differences(a, Left));
                 Assert.True(b.Differences(a, Right) > 500);
-                Assert.True(b.Differences(a, Right, -641) < 100);
+                Assert.Equal(0, b.Differences(a, Right, -640));
 
                 // 同じ虫をもう一度 (Init): 右の正解 (AnswerLR = 2) で左が 180 度回る
                 game.Escape();
                 game.Click(TitleX, BugY[0]);
                 Shot c = game.Shoot();
-                game.Click(961, 360);
+                game.Click(960, 360);
                 Thread.Sleep(2500);
                 Shot d = game.Shoot();
                 Assert.Equal(0, d.Differences(c, Right));
                 Assert.True(d.Differences(c, Left) > 500);
-                Assert.True(d.Differences(c, Left, 641) < 100);
+                Assert.Equal(0, d.Differences(c, Left, 640));
                 Assert.False(game.HasExited);
             }
         }
