@@ -271,17 +271,17 @@ namespace BugXNA
                         if (mouseX < leftViewport.Width)
                         {
                             //レイ判定
-                            nearClp = leftViewport.Unproject(
+                            farClp = leftViewport.Unproject(
                                 new Vector3(mouseX, mouseY, cam.FarPlane),
                                 cam.halfProjection,
                                 cam.leftView,
                                 Matrix.Identity);
-                            farClp = leftViewport.Unproject(
+                            nearClp = leftViewport.Unproject(
                                 new Vector3(mouseX, mouseY, cam.NearPlane),
                                 cam.halfProjection,
                                 cam.leftView,
                                 Matrix.Identity);
-                            Ray ray = new Ray(nearClp, Vector3.Normalize(farClp - nearClp));
+                            Ray ray = new Ray(farClp, Vector3.Normalize(nearClp - farClp));
 
                             BoundingSphere bsphere = AnswerL[stage].Meshes[0].BoundingSphere;
                             float? distance = ray.Intersects(bsphere);
@@ -303,17 +303,17 @@ namespace BugXNA
                         else
                         {
                             //レイ判定
-                            nearClp = rightViewport.Unproject(
+                            farClp = rightViewport.Unproject(
                                 new Vector3(mouseX, mouseY, cam.FarPlane),
                                 cam.halfProjection,
                                 cam.rightView,
                                 Matrix.Identity);
-                            farClp = rightViewport.Unproject(
+                            nearClp = rightViewport.Unproject(
                                 new Vector3(mouseX, mouseY, cam.NearPlane),
                                 cam.halfProjection,
                                 cam.rightView,
                                 Matrix.Identity);
-                            Ray ray = new Ray(nearClp, Vector3.Normalize(farClp - nearClp));
+                            Ray ray = new Ray(farClp, Vector3.Normalize(nearClp - farClp));
 
                             BoundingSphere bsphere = AnswerR[stage].Meshes[0].BoundingSphere;
                             float? distance = ray.Intersects(bsphere);
