@@ -179,20 +179,20 @@ namespace BugXNA
                 //2Dから3Dの当たり判定検索
                 if (mouseState.LeftButton == ButtonState.Pressed)
                 {
-                    Vector3 pos = titleViewport.Unproject(
+                    Vector3 farPos = titleViewport.Unproject(
                                                             new Vector3(mx, my, cam.FarPlane),
                                                             cam.Projection,
                                                             cam.titleView,
                                                             Matrix.Identity);
 
-                    Vector3 pos1 = titleViewport.Unproject(
+                    Vector3 nearPos = titleViewport.Unproject(
                                                             new Vector3(mx, my, cam.NearPlane),
                                                             cam.Projection,
                                                             cam.titleView,
                                                             Matrix.Identity);
 
                     //クリックした点から３D空間の点を引いてレイに使うベクトルを作る
-                    Ray r = new Ray(pos, Vector3.Normalize(pos1 - pos));
+                    Ray r = new Ray(farPos, Vector3.Normalize(nearPos - farPos));
                     //レイが当たったオブジェクトのインデックス
                     int idx = -1;
                     //レイが当たったオブジェクトの最短距離
